@@ -14,6 +14,8 @@ namespace Update_sineris
         // Репозиторий GitHub
         private static readonly string RepoOwner = "example-owner";
         private static readonly string RepoName = "Sineris";
+        // Адрес API GitHub (переменная окружения GITHUB_API_URL)
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("GITHUB_API_URL") ?? "https://api.github.com";
 
         static async Task Main(string[] args)
         {
@@ -40,7 +42,7 @@ namespace Update_sineris
                 HttpClient client = new HttpClient();
 
                 // Получаем информацию о последнем релизе
-                string releasesUrl = $"https://api.github.com/repos/{RepoOwner}/{RepoName}/releases";
+                string releasesUrl = $"{ApiUrl}/repos/{RepoOwner}/{RepoName}/releases";
                 client.DefaultRequestHeaders.Add("User-Agent", "CSharpApp");
 
                 string response = await client.GetStringAsync(releasesUrl);
@@ -152,7 +154,7 @@ namespace Update_sineris
                     };
 
                     File.WriteAllText(currentVersionPath, newVersionJson.ToString(Formatting.Indented));
-                    File.Delete(appFolder + "\\update.zip");
+                    File.Delete(archivePath);
                     Console.WriteLine("Обновление завершено. Запуск приложения...");
                     System.Diagnostics.Process.Start(Path.Combine(appFolder, "TestConnectAI.exe"));
                     return;

@@ -20,15 +20,18 @@ namespace Update_sineris.Tests
 
         // Раскладывает папку установки (программа, version.json, psycho.db, files), релиз v1.1.0 с архивом
         // из записей zip (без архива, если zip == null), запускает заглушку и программу.
-        // Возвращает вывод программы и список файлов папки до запуска.
-        private static (string Output, string[] Before) Update(string app, string version, string[] zip,
+        // Возвращает вывод программы и списки файлов папки до и после запуска.
+        private static (string Output, string[] Before, string[] After) Update(string app, string version, string[] zip,
             bool db = true, bool serve = true, params string[] files)
         {
             string bin = AppContext.BaseDirectory;
-            foreach (var name in new[] { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" }.Concat(files))
+            Directory.CreateDirectory(app);
+            foreach (var name in new[] { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" })
+                File.Copy(Path.Combine(bin, name), Path.Combine(app, name));
+            foreach (var name in files)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(app, name)));
-                File.WriteAllBytes(Path.Combine(app, name), File.Exists(Path.Combine(bin, name)) ? File.ReadAllBytes(Path.Combine(bin, name)) : new byte[1]);
+                File.WriteAllText(Path.Combine(app, name), name);
             }
             File.WriteAllText(Path.Combine(app, "version.json"), $"{{\"version\": \"{version}\"}}");
             if (db) File.WriteAllText(Path.Combine(app, "psycho.db"), "");
@@ -58,7 +61,8 @@ namespace Update_sineris.Tests
                 return Process.Start(info);
             }
 
-            string[] before = Directory.GetFiles(app, "*", SearchOption.AllDirectories).Order().ToArray();
+            string[] Listing() => Directory.GetFiles(app, "*", SearchOption.AllDirectories).Order().ToArray();
+            string[] before = Listing();
             using var stub = serve ? Dotnet($"\"{Path.Combine(bin, "GitHubReleases.dll")}\" --urls {api} --releases \"{releases}\"") : null;
             try
             {
@@ -72,7 +76,7 @@ namespace Update_sineris.Tests
                 string output = updater.StandardOutput.ReadToEnd();
                 updater.StandardError.ReadToEnd();
                 updater.WaitForExit();
-                return (output, before);
+                return (output, before, Listing());
             }
             finally
             {
@@ -84,7 +88,7 @@ namespace Update_sineris.Tests
         public void InstallsNewerRelease()
         {
             string app = Path.Combine(root, "app");
-            var (output, _) = Update(app, "1.0.0",
+            var (output, _, _) = Update(app, "1.0.0",
                 new[] { "Sineris/", "Sineris/sub/new.txt", "Sineris/Update_sineris.exe", "Sineris/../climb.txt", "Sineris/TestConnectAI.exe" },
                 files: new[] { "stale.txt", "Stale/old.txt", "Video/v.txt", "Image/i.txt" });
 
@@ -106,10 +110,10 @@ namespace Update_sineris.Tests
         public void SaysLatestWhenUpToDate()
         {
             string app = Path.Combine(root, "app");
-            var (output, before) = Update(app, "1.1.0", new[] { "Sineris/", "Sineris/TestConnectAI.exe" });
+            var (output, before, after) = Update(app, "1.1.0", new[] { "Sineris/", "Sineris/TestConnectAI.exe" });
 
             Assert.Contains("У вас установлена последняя версия.", output);
-            Assert.Equal(before, Directory.GetFiles(app, "*", SearchOption.AllDirectories).Order());
+            Assert.Equal(before, after);
             Assert.Equal("{\"version\": \"1.1.0\"}", File.ReadAllText(Path.Combine(app, "version.json")));
         }
 
@@ -120,7 +124,7 @@ namespace Update_sineris.Tests
 
             var noDb = Update(Path.Combine(root, "nodb", "app"), "1.0.0", good, db: false, files: "stale.txt");
             Assert.Contains("не найден. Обновление невозможно.", noDb.Output);
-            Assert.Equal(noDb.Before, Directory.GetFiles(Path.Combine(root, "nodb", "app"), "*", SearchOption.AllDirectories).Order());
+            Assert.Equal(noDb.Before, noDb.After);
 
             Assert.Contains("Архив обновлений не найден.", Update(Path.Combine(root, "nozip", "app"), "1.0.0", null).Output);
             Assert.Contains("Папка верхнего уровня не найдена в архиве.",

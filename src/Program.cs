@@ -84,9 +84,6 @@ namespace Update_sineris
                     string archivePath = Path.Combine(appFolder, "update.zip");
                     File.WriteAllBytes(archivePath, fileData);
 
-                    // Очищаем старые файлы, кроме указанного исключения
-                    DeleteUnnecessaryFiles(appFolder);
-
                     // Распаковываем архив и обрабатываем его
                     Console.WriteLine("Распаковка обновления...");
                     using (var archive = ZipFile.OpenRead(archivePath))
@@ -108,6 +105,9 @@ namespace Update_sineris
                             Console.WriteLine("Папка верхнего уровня не найдена в архиве.");
                             return;
                         }
+
+                        // Очищаем старые файлы, кроме указанного исключения
+                        DeleteUnnecessaryFiles(appFolder);
 
                         string appFolderFullPath = Path.GetFullPath(appFolder);
                         if (!appFolderFullPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
@@ -186,7 +186,9 @@ namespace Update_sineris
         {
             // Исключения для папок и файлов
             string[] exceptions = { "Video", "Music", "Image", "psycho.db", "version.json",
-                    "Update_sineris.exe", "update.zip" };
+                    "Update_sineris.exe", "update.zip",
+                    // Файлы самой программы обновления: её загруженные библиотеки заняты и не удаляются
+                    "Update_sineris.", "Newtonsoft.Json.dll" };
 
             // Удаляем файлы
             foreach (var file in Directory.GetFiles(appFolder, "*", SearchOption.AllDirectories))

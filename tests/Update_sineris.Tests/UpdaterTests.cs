@@ -99,6 +99,8 @@ namespace Update_sineris.Tests
             Assert.True(File.Exists(Path.Combine(app, "psycho.db")));
             Assert.Equal("Sineris/sub/new.txt", File.ReadAllText(Path.Combine(app, "sub", "new.txt")));
             Assert.False(File.Exists(Path.Combine(app, "Update_sineris.exe")));
+            Assert.True(new[] { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" }
+                .All(name => File.Exists(Path.Combine(app, name))), "удалены файлы программы обновления");
             Assert.False(File.Exists(Path.Combine(root, "climb.txt")));
             Assert.Contains("\"1.1.0\"", File.ReadAllText(Path.Combine(app, "version.json")));
             Assert.False(File.Exists(Path.Combine(app, "update.zip")));
@@ -127,8 +129,10 @@ namespace Update_sineris.Tests
             Assert.Equal(noDb.Before, noDb.After);
 
             Assert.Contains("Архив обновлений не найден.", Update(Path.Combine(root, "nozip", "app"), "1.0.0", null).Output);
+            string noRoot = Path.Combine(root, "noroot", "app");
             Assert.Contains("Папка верхнего уровня не найдена в архиве.",
-                Update(Path.Combine(root, "noroot", "app"), "1.0.0", new[] { "Sineris/TestConnectAI.exe" }).Output);
+                Update(noRoot, "1.0.0", new[] { "Sineris/TestConnectAI.exe" }, files: "stale.txt").Output);
+            Assert.True(File.Exists(Path.Combine(noRoot, "stale.txt")), "папка очищена без распаковки");
             Assert.Contains("Ошибка при проверке обновлений", Update(Path.Combine(root, "noapi", "app"), "1.0.0", good, serve: false).Output);
         }
     }

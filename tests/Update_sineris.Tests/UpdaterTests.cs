@@ -16,6 +16,9 @@ namespace Update_sineris.Tests
     {
         private readonly string root = Directory.CreateTempSubdirectory("updater").FullName;
 
+        // Файлы программы обновления, которые кладутся в папку установки
+        private static readonly string[] ProgramFiles = { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" };
+
         public void Dispose() => Directory.Delete(root, true);
 
         // Раскладывает папку установки (программа, version.json, psycho.db, files), релиз v1.1.0 с архивом
@@ -26,7 +29,7 @@ namespace Update_sineris.Tests
         {
             string bin = AppContext.BaseDirectory;
             Directory.CreateDirectory(app);
-            foreach (var name in new[] { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" })
+            foreach (var name in ProgramFiles)
                 File.Copy(Path.Combine(bin, name), Path.Combine(app, name));
             foreach (var name in files)
             {
@@ -99,8 +102,7 @@ namespace Update_sineris.Tests
             Assert.True(File.Exists(Path.Combine(app, "psycho.db")));
             Assert.Equal("Sineris/sub/new.txt", File.ReadAllText(Path.Combine(app, "sub", "new.txt")));
             Assert.False(File.Exists(Path.Combine(app, "Update_sineris.exe")));
-            Assert.True(new[] { "Update_sineris.dll", "Update_sineris.runtimeconfig.json", "Newtonsoft.Json.dll" }
-                .All(name => File.Exists(Path.Combine(app, name))), "удалены файлы программы обновления");
+            Assert.True(ProgramFiles.All(name => File.Exists(Path.Combine(app, name))), "удалены файлы программы обновления");
             Assert.False(File.Exists(Path.Combine(root, "climb.txt")));
             Assert.Contains("\"1.1.0\"", File.ReadAllText(Path.Combine(app, "version.json")));
             Assert.False(File.Exists(Path.Combine(app, "update.zip")));

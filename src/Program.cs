@@ -21,8 +21,6 @@ namespace Update_sineris
         {
             Console.WriteLine("Проверка обновлений...");
 
-            string currentVersionPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.json");
-
             // Путь до папки приложения и файлов
             string appFolder = AppDomain.CurrentDomain.BaseDirectory;
             string localVersionPath = Path.Combine(appFolder, "version.json");
@@ -65,9 +63,9 @@ namespace Update_sineris
                 string downloadUrl = zipAsset["browser_download_url"].ToString();  // Ссылка на ZIP-архив
 
                 string currentVersion = "0.0.0";
-                if (File.Exists(currentVersionPath))
+                if (File.Exists(localVersionPath))
                 {
-                    var versionJson = JObject.Parse(File.ReadAllText(currentVersionPath));
+                    var versionJson = JObject.Parse(File.ReadAllText(localVersionPath));
                     currentVersion = versionJson["version"].ToString();
                 }
 
@@ -153,7 +151,7 @@ namespace Update_sineris
                         ["version"] = latestVersion.TrimStart('v')
                     };
 
-                    File.WriteAllText(currentVersionPath, newVersionJson.ToString(Formatting.Indented));
+                    File.WriteAllText(localVersionPath, newVersionJson.ToString(Formatting.Indented));
                     File.Delete(archivePath);
                     Console.WriteLine("Обновление завершено. Запуск приложения...");
                     System.Diagnostics.Process.Start(Path.Combine(appFolder, "TestConnectAI.exe"));
